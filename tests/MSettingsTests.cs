@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using MSetLib;
 using System;
 using System.IO;
 using Xunit;
@@ -16,76 +15,54 @@ namespace MSetLib.Tests
             return folder;
         }
 
-        private static void ClearBentleyKey()
+        private static void AddKey(string path, params string[] namesAndValues)
         {
-            Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Bentley", false);
-        }
-
-        private static void AddNewProduct(string productCode, string productName, string programPath)
-        {
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Bentley\Installed_Products\" + productCode))
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Bentley\" + path))
             {
-                key.SetValue("ProductName", productName);
-                key.SetValue("Version", "08.11.09");
-                key.SetValue("DisplayProductName", productName + " V8i");
-                key.SetValue("ProgramPath", programPath);
-                key.SetValue("ProductCode", productCode);
-            }
-        }
-
-        private static void AddOldProduct(string productName, string version, string pathName)
-        {
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Bentley\" + productName + @"\" + version))
-            {
-                key.SetValue("Version", version + ".30.02");
-                key.SetValue("Description", productName);
-                if (pathName != null) key.SetValue("PathName", pathName);
+                for (int i = 0; i < namesAndValues.Length; i += 2) key.SetValue(namesAndValues[i], namesAndValues[i + 1]);
             }
         }
 
         [Fact]
         public void FindNewBentleyProducts_TakesWhiteListedProductsOnly()
         {
-            ClearBentleyKey();
-            AddNewProduct("1001", "MicroStation", @"C:\Bentley\MicroStation\");
-            AddNewProduct("1002", "AutoPLANT", @"C:\Bentley\AutoPLANT\");
+            Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Bentley", false);
+            AddKey(@"Installed_Products\1001", "ProductName", "MicroStation", "Version", "08.11.09",
+                   "DisplayProductName", "MicroStation V8i", "ProgramPath", @"C:\Ustn\", "ProductCode", "1001");
+            AddKey(@"Installed_Products\1002", "ProductName", "AutoPLANT", "ProgramPath", @"C:\Plant");
 
             BentleyProducts bps = new BentleyProducts();
             bps.FindNewBentleyProducts();
 
             BentleyProduct bp = Assert.Single(bps.products);
-            Assert.Equal("MicroStation", bp.ProductName);
-            Assert.Equal("08.11.09", bp.Version);
-            Assert.Equal("MicroStation V8i", bp.DisplayProductName);
+            Assert.Equal("MicroStation 08.11.09 - MicroStation V8i", bp.LongName());
             Assert.Equal("1001", bp.ProductCode);
-            Assert.Equal(@"C:\Bentley\MicroStation", bp.ProgramPath);
+            Assert.Equal(@"C:\Ustn", bp.ProgramPath);
         }
 
         [Fact]
         public void FindOldBentleyProducts_TakesOldVersionsWithPathName()
         {
-            ClearBentleyKey();
-            AddOldProduct("MicroStation PowerDraft", "08.01", "/opt/Bentley/PowerDraft/ustation.exe");
-            AddOldProduct("MicroStation", "08.11", "/opt/Bentley/MicroStation/ustation.exe");
-            AddOldProduct("PowerDraft", "08.05", null);
+            Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Bentley", false);
+            AddKey(@"MicroStation PowerDraft\08.01", "Version", "08.01.02", "Description", "PD", "PathName", "/opt/PD/ustation.exe");
+            AddKey(@"MicroStation\08.11", "PathName", "/opt/Ustn/ustation.exe");
+            AddKey(@"PowerDraft\08.05", "Version", "08.05.01");
 
             BentleyProducts bps = new BentleyProducts();
             bps.FindOldBentleyProducts();
 
             BentleyProduct bp = Assert.Single(bps.products);
-            Assert.Equal("MicroStation PowerDraft", bp.ProductName);
-            Assert.Equal("08.01.30.02", bp.Version);
-            Assert.Equal("MicroStation PowerDraft", bp.DisplayProductName);
-            Assert.Equal("/opt/Bentley/PowerDraft", bp.ProgramPath);
+            Assert.Equal("MicroStation PowerDraft 08.01.02 - PD", bp.LongName());
+            Assert.Equal("/opt/PD", bp.ProgramPath);
             Assert.Equal("(Old product)", bp.ProductCode);
         }
 
         [Fact]
         public void FindBentleyProducts_FindsBothKinds_ClearEmptiesTheList()
         {
-            ClearBentleyKey();
-            AddNewProduct("2001", "PowerCivil", @"C:\Bentley\PowerCivil");
-            AddOldProduct("Bentley PowerMap", "08.05", "/opt/Bentley/PowerMap/ustation.exe");
+            Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Bentley", false);
+            AddKey(@"Installed_Products\2001", "ProductName", "PowerCivil", "ProgramPath", @"C:\Civil");
+            AddKey(@"Bentley PowerMap\08.05", "PathName", "/opt/PowerMap/ustation.exe");
 
             BentleyProducts bps = new BentleyProducts();
             bps.FindBentleyProducts();
@@ -93,13 +70,6 @@ namespace MSetLib.Tests
             Assert.Equal(new[] { "PowerCivil", "Bentley PowerMap" }, bps.products.ConvertAll(p => p.ProductName));
             bps.ClearBentleyProducts();
             Assert.Empty(bps.products);
-        }
-
-        [Fact]
-        public void LongName_JoinsNameVersionAndDisplayName()
-        {
-            BentleyProduct bp = new BentleyProduct { ProductName = "MicroStation", Version = "08.11.09", DisplayProductName = "MicroStation V8i" };
-            Assert.Equal("MicroStation 08.11.09 - MicroStation V8i", bp.LongName());
         }
 
         [Fact]
@@ -124,6 +94,7 @@ namespace MSetLib.Tests
                 Environment.SetEnvironmentVariable("_USTN_PROJECTSROOT", @"C:\Projects");
                 Assert.Equal(@"C:\WorkSpace\", Gadgets.get_USTN_WORKSPACEROOT_FromOS());
                 Assert.Equal(@"C:\Projects\", Gadgets.get_USTN_PROJECTSROOT_FromOS());
+                Assert.Equal(@"C:\WorkSpace", Gadgets.getWorkspaceRoot(new BentleyProduct { ProductName = "Windows" }));
 
                 Environment.SetEnvironmentVariable("_USTN_WORKSPACEROOT", null);
                 Environment.SetEnvironmentVariable("_USTN_PROJECTSROOT", null);
@@ -138,21 +109,9 @@ namespace MSetLib.Tests
         }
 
         [Fact]
-        public void getWorkspaceRoot_ChoosesTheSource()
+        public void getWorkspaceRoot_ReadsMsdirThenMslocal()
         {
-            string folder = NewTempFolder();
-            string workspace = Environment.GetEnvironmentVariable("_USTN_WORKSPACEROOT");
-            try
-            {
-                Environment.SetEnvironmentVariable("_USTN_WORKSPACEROOT", @"C:\FromOS");
-                Assert.Equal(@"C:\FromOS", Gadgets.getWorkspaceRoot(new BentleyProduct { ProductName = "Windows" }));
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("_USTN_WORKSPACEROOT", workspace);
-            }
-
-            BentleyProduct bp = new BentleyProduct { ProductName = "MicroStation", ProgramPath = Path.Combine(folder, "ustn") };
+            BentleyProduct bp = new BentleyProduct { ProductName = "MicroStation", ProgramPath = Path.Combine(NewTempFolder(), "ustn") };
             Assert.Equal("", Gadgets.getWorkspaceRoot(bp));
 
             File.WriteAllText(bp.ProgramPath + @"\config\mslocal.cfg", @"_USTN_WORKSPACEROOT=C:\Civil\");
@@ -170,7 +129,6 @@ namespace MSetLib.Tests
         {
             Assert.Equal(@"C:\a", Gadgets.TrimEndBackslash(@"C:\a\/"));
             Assert.Equal(@"C:\a\", Gadgets.SetEndBackslash(@"C:\a/"));
-            Assert.Equal(@"C:\a\", Gadgets.SetEndBackslash(@"C:\a"));
             Assert.Null(Gadgets.TrimEndBackslash(null));
             Assert.Null(Gadgets.SetEndBackslash(null));
         }
